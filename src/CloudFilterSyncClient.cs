@@ -300,9 +300,8 @@ namespace SolviDor.Windows
 
                             string modString = file.TryGetProperty("modified", out var modProp) ? modProp.GetString() : null;
                             DateTime modified = DateTime.UtcNow;
-                            // If the string does not parse, TryParse sets modified to
-                            // DateTime.MinValue and does not keep UtcNow.
-                            if (!string.IsNullOrEmpty(modString)) DateTime.TryParse(modString, out modified);
+                            // A value that does not parse keeps UtcNow.
+                            if (!string.IsNullOrEmpty(modString) && DateTime.TryParse(modString, out var parsed)) modified = parsed;
 
                             CreateOrUpdateLocalPlaceholder(path, size, modified);
                         }
@@ -593,9 +592,10 @@ namespace SolviDor.Windows
 
                     Console.WriteLine("[SSE] Connected to real-time sync event stream.");
 
-                    while (!reader.EndOfStream && !ct.IsCancellationRequested)
+                    // The read takes the token, so cancelling ends it at once; null ends the stream.
+                    string line;
+                    while ((line = await reader.ReadLineAsync(ct)) != null)
                     {
-                        string line = await reader.ReadLineAsync();
                         if (string.IsNullOrWhiteSpace(line)) continue;
 
                         // Only `data:` lines are used. Each one is parsed as a complete JSON
@@ -639,14 +639,12 @@ namespace SolviDor.Windows
                     if (!doc.RootElement.TryGetProperty("activities", out var activities)) continue;
 
                     var eventsList = activities.EnumerateArray().ToList();
-                    foreach (var evt in eventsList)
+                    // Stops at the first entry already handled and applies the new ones oldest
+                    // first. With limit=10, at most 10 new entries are applied per poll. For
+                    // example, if the last poll saw a7 and the list is [a9, a8, a7], a8 and then a9
+                    // are applied, so a create followed by a delete ends deleted.
+                    foreach (var evt in eventsList.TakeWhile(e => e.GetProperty("id").GetString() != lastProcessedId).Reverse())
                     {
-                        string id = evt.GetProperty("id").GetString();
-                        // Stops at the first entry already handled. With limit=10, at most 10 new
-                        // entries are applied per poll. For example, if the last poll saw a7 and
-                        // the list is [a9, a8, a7], only a9 and a8 are applied.
-                        if (id == lastProcessedId) break;
-
                         string action = evt.TryGetProperty("action", out var actProp) ? actProp.GetString() : "";
                         string filePath = evt.TryGetProperty("path", out var pathProp) ? pathProp.GetString() : null;
 
@@ -698,7 +696,7 @@ namespace SolviDor.Windows
                 long size = root.TryGetProperty("size", out var sz) ? sz.GetInt64() : 0;
                 string modString = root.TryGetProperty("modified", out var modProp) ? modProp.GetString() : null;
                 DateTime modified = DateTime.UtcNow;
-                if (!string.IsNullOrEmpty(modString)) DateTime.TryParse(modString, out modified);
+                if (!string.IsNullOrEmpty(modString) && DateTime.TryParse(modString, out var parsed)) modified = parsed;
 
                 if (eventType == "file_written" || eventType == "file_created")
                 {
@@ -752,7 +750,7 @@ namespace SolviDor.Windows
         {
             // Leading separators are trimmed so Path.Combine does not treat the value as rooted
             // and drop _syncRoot.
-            return path.Replace('/', '\\').Trim('\\');
+            return path.Replace('/', Path.DirectorySeparatorChar).Trim(Path.DirectorySeparatorChar);
         }
 
         private bool TryResolveLocalPath(string relativeVaultPath, out string localPath)

@@ -70,7 +70,7 @@ public class Program
             }
             else if (args[i] == "--check-update")
             {
-                return await WindowsAutoUpdater.CheckOnlyAsync(updateEndpoint, installDir, asJson: false);
+                return await WindowsAutoUpdater.CheckOnlyAsync(updateEndpoint, installDir, quietIfUpToDate: false);
             }
             else if (args[i] == "--changelog")
             {
@@ -97,7 +97,12 @@ public class Program
             else if (args[i] == "--unregister")
             {
                 Console.WriteLine("Unregistering sync root: " + syncRootPath);
-                CloudFilterNative.UnregisterSyncRoot(syncRootPath);
+                int hr = CloudFilterNative.UnregisterSyncRoot(syncRootPath);
+                if (hr < 0)
+                {
+                    Console.Error.WriteLine($"Unregister failed: CfUnregisterSyncRoot returned 0x{hr:X8}.");
+                    return 1;
+                }
                 Console.WriteLine("Unregistered successfully.");
                 return 0;
             }
@@ -165,7 +170,7 @@ public class Program
             cts.Cancel();
         };
 
-        var client = new CloudFilterSyncClient(syncRootPath, baseUrl, token);
+        using var client = new CloudFilterSyncClient(syncRootPath, baseUrl, token);
         try
         {
             await client.StartAsync(cts.Token);
