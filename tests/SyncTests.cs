@@ -51,9 +51,15 @@ public class SyncTests : IDisposable
         Assert.Contains("Native Cloud Placeholder created: docs/deep/report.txt (17 bytes)", sync.Output);
         Assert.Equal(17, new FileInfo(Local("docs/deep/report.txt")).Length);
 
-        File.ReadAllBytes(Local("docs/deep/report.txt"));
-        await sync.WaitFor("[Hydrate] Hydration complete: docs/deep/report.txt (17 bytes)");
-        Assert.Equal("quarterly numbers", File.ReadAllText(Local("docs/deep/report.txt")));
+        // Moved before it is opened, the placeholder hydrates from where it is now.
+        File.Move(Local("docs/deep/report.txt"), Local("docs/report.txt"));
+        await sync.WaitFor("[Cloud] Renamed: docs/deep/report.txt -> docs/report.txt");
+        File.ReadAllBytes(Local("docs/report.txt"));
+        await sync.WaitFor("[Hydrate] Hydration complete: docs/report.txt (17 bytes)");
+        Assert.Equal("quarterly numbers", File.ReadAllText(Local("docs/report.txt")));
+
+        // The engine's own update check, 5 seconds after start.
+        await sync.WaitFor("[Updater] Update available: v3.8.0 -> v3.9.0");
     }
 
     [Fact]
@@ -111,7 +117,8 @@ public class SyncTests : IDisposable
         second.Interrupt();
         await second.Exit(10);
 
-        var unregister = Sync("--unregister");
+        // A later --path wins; with a trailing separator it names the same root.
+        var unregister = Sync("--path", root + "/", "--unregister");
         Assert.Equal(0, await unregister.Exit(20));
         Assert.Contains("Unregistered successfully.", unregister.Output);
         Assert.DoesNotContain(root, File.ReadAllLines(roots));

@@ -4,10 +4,13 @@
  * - Registered sync roots are listed in ~/.cfapi-sync-roots, one per line, so they outlive the process.
  * - A placeholder is a sparse file of its logical size. The first time it is opened (inotify IN_OPEN,
  *   one-shot), the FETCH_DATA callback of its root's connection runs on that connection's own thread,
- *   as on Windows when an app opens a cloud-only file; CfExecute TRANSFER_DATA writes the data. */
+ *   as on Windows when an app opens a cloud-only file; CfExecute TRANSFER_DATA writes the data.
+ *   An O_PATH descriptor follows the file through renames and moves, as Windows does.
+ * - Roots are compared without a trailing separator, as Windows takes C:\x\ and C:\x as one folder. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
+#include <iconv.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -97,9 +100,7 @@ typedef struct connection {
 typedef struct placeholder {
     int64_t transfer_key;
     connection *conn;
-    int wd;
-    char *path;
-    char16_t *full_path;
+    int wd, fd;
     void *identity;
     uint32_t identity_length;
     int64_t size;
@@ -116,6 +117,7 @@ static int update_roots(const char16_t *path, int add)
 {
     char file[4096], line[4096], *kept = NULL, *root = utf16_to_utf8(path);
     size_t kept_length = 0;
+    for (size_t n = strlen(root); n > 1 && root[n - 1] == '/';) root[--n] = 0;
     const char *home = getenv("HOME");
     snprintf(file, sizeof file, "%s/.cfapi-sync-roots", home ? home : ".");
     pthread_mutex_lock(&lock);
@@ -151,12 +153,28 @@ int32_t CfUnregisterSyncRoot(const char16_t *path)
     return update_roots(path, 0) ? S_OK : HRESULT_NOT_FOUND;
 }
 
+/* The path of a placeholder's descriptor now, wherever the file has gone, in UTF-16, to be freed. */
+static char16_t *current_path(int fd)
+{
+    char link[64], path[4096], *in = path;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
+    ssize_t length = readlink(link, path, sizeof path);
+    size_t in_left = length > 0 ? length : 0, out_left = in_left * sizeof(char16_t);
+    char16_t *full_path = calloc(in_left + 1, sizeof(char16_t));
+    char *out = (char *)full_path;
+    iconv_t utf16 = iconv_open("UTF-16LE", "UTF-8");
+    iconv(utf16, &in, &in_left, &out, &out_left);
+    iconv_close(utf16);
+    return full_path;
+}
+
 /* Calls the connection's FETCH_DATA callback for the placeholder whose watch fired, for all of it. */
 static void fetch_data(connection *c, int wd)
 {
     CF_CALLBACK_INFO info = {0};
     CF_CALLBACK_PARAMETERS params = {0};
     CF_CALLBACK fetch = NULL;
+    char16_t *full_path = NULL;
     pthread_mutex_lock(&lock);
     placeholder *p = placeholders;
     while (p && !(p->conn == c && p->wd == wd)) p = p->next;
@@ -164,13 +182,15 @@ static void fetch_data(connection *c, int wd)
         if (c->callbacks[i].Type == CF_CALLBACK_TYPE_FETCH_DATA) fetch = (CF_CALLBACK)c->callbacks[i].Callback;
     if (p) {
         p->wd = -1;
-        info = (CF_CALLBACK_INFO){sizeof info, {c}, c->context, NULL, p->full_path, p->transfer_key, 0, 0,
+        full_path = current_path(p->fd);
+        info = (CF_CALLBACK_INFO){sizeof info, {c}, c->context, NULL, full_path, p->transfer_key, 0, 0,
                                   p->identity, p->identity_length};
         params.ParamSize = sizeof params;
         params.FetchData.RequiredLength = p->size;
     }
     pthread_mutex_unlock(&lock);
     if (fetch) fetch(&info, &params);
+    free(full_path);
 }
 
 static void *watch_opens(void *arg)
@@ -268,13 +288,13 @@ int32_t CfCreatePlaceholders(const char16_t *base, CF_PLACEHOLDER_CREATE_INFO *a
             continue;
         }
         close(fd);
+        free(full_path);
         struct timespec times[2] = {from_filetime(entry->FsMetadata.LastAccessTime),
                                     from_filetime(entry->FsMetadata.LastWriteTime)};
         utimensat(AT_FDCWD, path, times, 0);
 
         placeholder *p = calloc(1, sizeof *p);
-        p->path = path;
-        p->full_path = full_path;
+        p->fd = open(path, O_PATH | O_CLOEXEC);
         p->size = entry->FsMetadata.FileSize;
         p->identity_length = entry->FileIdentityLength;
         p->identity = malloc(p->identity_length + 1);
@@ -293,6 +313,7 @@ int32_t CfCreatePlaceholders(const char16_t *base, CF_PLACEHOLDER_CREATE_INFO *a
         p->next = placeholders;
         placeholders = p;
         pthread_mutex_unlock(&lock);
+        free(path);
         entry->Result = S_OK;
     }
     return result;
@@ -301,15 +322,14 @@ int32_t CfCreatePlaceholders(const char16_t *base, CF_PLACEHOLDER_CREATE_INFO *a
 int32_t CfExecute(const CF_OPERATION_INFO *info, CF_OPERATION_PARAMETERS *params)
 {
     if (info->Type != CF_OPERATION_TYPE_TRANSFER_DATA) return E_INVALIDARG;
-    char *path = NULL;
+    char path[64] = "";
     pthread_mutex_lock(&lock);
-    for (placeholder *p = placeholders; p && !path; p = p->next)
-        if (p->transfer_key == info->TransferKey) path = strdup(p->path);
+    for (placeholder *p = placeholders; p && !*path; p = p->next)
+        if (p->transfer_key == info->TransferKey) snprintf(path, sizeof path, "/proc/self/fd/%d", p->fd);
     pthread_mutex_unlock(&lock);
-    if (!path) return HRESULT_NOT_FOUND;
+    if (!*path) return HRESULT_NOT_FOUND;
 
     int fd = open(path, O_WRONLY | O_CLOEXEC);
-    free(path);
     const char *data = params->TransferData.Buffer;
     int64_t offset = params->TransferData.Offset, left = params->TransferData.Length;
     while (fd >= 0 && left > 0) {
