@@ -270,25 +270,20 @@ int32_t CfCreatePlaceholders(const char16_t *base, CF_PLACEHOLDER_CREATE_INFO *a
 {
     (void)flags;
     int32_t result = S_OK;
-    size_t base_length = utf16_len(base);
+    char *base_path = utf16_to_utf8(base), path[4096];
     for (*processed = 0; *processed < count; (*processed)++) {
         CF_PLACEHOLDER_CREATE_INFO *entry = &array[*processed];
-        size_t name_length = utf16_len(entry->RelativeFileName);
-        char16_t *full_path = malloc((base_length + name_length + 2) * sizeof(char16_t));
-        memcpy(full_path, base, base_length * sizeof(char16_t));
-        full_path[base_length] = u'/';
-        memcpy(full_path + base_length + 1, entry->RelativeFileName, (name_length + 1) * sizeof(char16_t));
-        char *path = utf16_to_utf8(full_path);
+        char *name = utf16_to_utf8(entry->RelativeFileName);
+        snprintf(path, sizeof path, "%s/%s", base_path, name);
+        free(name);
 
         int fd = open(path, O_WRONLY | O_CREAT | O_EXCL | O_CLOEXEC, 0644);
         if (fd < 0 || ftruncate(fd, entry->FsMetadata.FileSize) != 0) {
             result = entry->Result = errno == EEXIST ? HRESULT_FILE_EXISTS : E_FAIL;
             if (fd >= 0) close(fd), unlink(path);
-            free(path), free(full_path);
             continue;
         }
         close(fd);
-        free(full_path);
         struct timespec times[2] = {from_filetime(entry->FsMetadata.LastAccessTime),
                                     from_filetime(entry->FsMetadata.LastWriteTime)};
         utimensat(AT_FDCWD, path, times, 0);
@@ -313,9 +308,9 @@ int32_t CfCreatePlaceholders(const char16_t *base, CF_PLACEHOLDER_CREATE_INFO *a
         p->next = placeholders;
         placeholders = p;
         pthread_mutex_unlock(&lock);
-        free(path);
         entry->Result = S_OK;
     }
+    free(base_path);
     return result;
 }
 
