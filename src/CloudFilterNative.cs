@@ -44,7 +44,9 @@ namespace SolviDor.Windows
             {
                 StructSize = (uint)Marshal.SizeOf<CF_SYNC_POLICIES>(),
                 Hydration = new CF_HYDRATION_POLICY { Primary = 0, Modifier = 0 },
-                Population = new CF_POPULATION_POLICY { Primary = 1, Modifier = 0 },
+                // ALWAYS_FULL (3): Windows never asks for a folder's entries, which come from the
+                // server's listing as placeholders.
+                Population = new CF_POPULATION_POLICY { Primary = 3, Modifier = 0 },
                 InSyncPolicy = 1,
                 HardLinkPolicy = 0,
                 PlaceholderManagementPolicy = 0
@@ -116,13 +118,22 @@ namespace SolviDor.Windows
             public uint StructSize;
             public CF_CONNECTION_KEY ConnectionKey;
             public IntPtr CallbackContext;
-            public IntPtr ProcessInfo;
-            public IntPtr NormalizedPath;
-            public long TransferKey;
+            public IntPtr VolumeGuidName;
+            public IntPtr VolumeDosName;
+            public uint VolumeSerialNumber;
+            public long SyncRootFileId;
+            public IntPtr SyncRootIdentity;
+            public uint SyncRootIdentityLength;
             public long FileId;
-            public long VolumeId;
+            public long FileSize;
             public IntPtr FileIdentity;
             public uint FileIdentityLength;
+            public IntPtr NormalizedPath;
+            public long TransferKey;
+            public byte PriorityHint;
+            public IntPtr CorrelationVector;
+            public IntPtr ProcessInfo;
+            public long RequestKey;
         }
 
         [StructLayout(LayoutKind.Explicit)]
@@ -166,7 +177,7 @@ namespace SolviDor.Windows
             /// A registration with this type ends the callback table passed to CfConnectSyncRoot,
             /// so it must be the last entry.
             /// </summary>
-            CF_CALLBACK_TYPE_NONE = 0x0FFFFFFF
+            CF_CALLBACK_TYPE_NONE = unchecked((int)0xFFFFFFFF)
         }
 
         public struct CF_CALLBACK_REGISTRATION
@@ -185,7 +196,7 @@ namespace SolviDor.Windows
         public enum CF_CONNECT_FLAGS
         {
             CF_CONNECT_FLAG_NONE = 0,
-            CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH = 0x1,
+            CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH = 0x4,
             CF_CONNECT_FLAG_REQUIRE_PROCESS_INFO = 0x2
         }
 

@@ -122,7 +122,8 @@ namespace SolviDor.Windows
                         }
                     };
 
-                    // OnFetchData passes NormalizedPath to GetRelativeVaultPath, which removes
+                    // NormalizedPath starts at the root of the volume, without its drive letter, so
+                    // OnFetchData puts VolumeDosName before it. GetRelativeVaultPath then removes
                     // _syncRoot.Length leading characters.
                     int connectHr = CloudFilterNative.CfConnectSyncRoot(
                         _syncRoot,
@@ -161,9 +162,9 @@ namespace SolviDor.Windows
         // Native Callback: Triggered when user double-clicks a cloud-only file to open it
         private void OnFetchData(in CloudFilterNative.CF_CALLBACK_INFO callbackInfo, in CloudFilterNative.CF_CALLBACK_PARAMETERS callbackParameters)
         {
-            string fullPath = Marshal.PtrToStringUni(callbackInfo.NormalizedPath);
-            // These two values are only logged. The whole file is downloaded and transferred from
-            // offset 0 whatever range was requested.
+            string fullPath = Marshal.PtrToStringUni(callbackInfo.VolumeDosName) + Marshal.PtrToStringUni(callbackInfo.NormalizedPath);
+            // These two values are logged and name the range a failure is reported for. The whole
+            // file is downloaded and transferred from offset 0 whatever range was requested.
             long offset = callbackParameters.FetchData.RequiredFileOffset;
             long length = callbackParameters.FetchData.RequiredLength;
             // A lambda cannot capture `in` parameters, so everything the background task needs is
@@ -237,6 +238,26 @@ namespace SolviDor.Windows
                 }
                 catch (Exception ex)
                 {
+                    // The failure goes back to Windows for the requested range, so the app's read
+                    // fails at once and the file stays cloud-only until it is opened again.
+                    var failInfo = new CloudFilterNative.CF_OPERATION_INFO
+                    {
+                        StructSize = (uint)Marshal.SizeOf<CloudFilterNative.CF_OPERATION_INFO>(),
+                        Type = CloudFilterNative.CF_OPERATION_TYPE.CF_OPERATION_TYPE_TRANSFER_DATA,
+                        ConnectionKey = connKey,
+                        TransferKey = transferKey
+                    };
+                    var failParams = new CloudFilterNative.CF_OPERATION_PARAMETERS
+                    {
+                        ParamSize = (uint)Marshal.SizeOf<CloudFilterNative.CF_OPERATION_PARAMETERS>(),
+                        TransferData = new CloudFilterNative.CF_OPERATION_PARAMETERS.TRANSFER_DATA_STRUCT
+                        {
+                            CompletionStatus = unchecked((int)0xC0000001), // STATUS_UNSUCCESSFUL
+                            Offset = offset,
+                            Length = length
+                        }
+                    };
+                    CloudFilterNative.CfExecute(in failInfo, ref failParams);
                     Console.Error.WriteLine($"[Hydrate] Failed to stream data: {ex.Message}");
                 }
             });

@@ -18,9 +18,9 @@ static class Harness
     public static readonly string Repo = Output.Parent!.Parent!.Parent!.Parent!.FullName;
     public static readonly string Configuration = Output.Parent!.Name;
 
-    public static string TempDir()
+    public static string TempDir(string? parent = null)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "solvidor-tests-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(parent ?? Path.GetTempPath(), "solvidor-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }

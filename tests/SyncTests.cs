@@ -9,7 +9,9 @@ namespace SolviDor.Tests;
 public class SyncTests : IDisposable
 {
     readonly StubServer stub = new();
-    readonly string home = Harness.TempDir();
+    // On a file system of its own where there is one, as on a second drive: the stand-in then names its
+    // mount point as the volume, and a callback's path starts below it.
+    readonly string home = Harness.TempDir(Directory.Exists("/dev/shm") ? "/dev/shm" : null);
     readonly string root;
     readonly List<Proc> processes = new();
 
@@ -54,6 +56,11 @@ public class SyncTests : IDisposable
         // Moved before it is opened, the placeholder hydrates from where it is now.
         File.Move(Local("docs/deep/report.txt"), Local("docs/report.txt"));
         await sync.WaitFor("[Cloud] Renamed: docs/deep/report.txt -> docs/report.txt");
+        // Opened while the server can't give it, it stays cloud-only and hydrates when opened again.
+        File.Move(Remote("docs/report.txt"), Remote("held"));
+        File.ReadAllBytes(Local("docs/report.txt"));
+        await sync.WaitFor("[Hydrate] Failed to stream data");
+        File.Move(Remote("held"), Remote("docs/report.txt"));
         File.ReadAllBytes(Local("docs/report.txt"));
         await sync.WaitFor("[Hydrate] Hydration complete: docs/report.txt (17 bytes)");
         Assert.Equal("quarterly numbers", File.ReadAllText(Local("docs/report.txt")));

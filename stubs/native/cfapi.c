@@ -4,8 +4,12 @@
  * - Registered sync roots are listed in ~/.cfapi-sync-roots, one per line, so they outlive the process.
  * - A placeholder is a sparse file of its logical size. The first time it is opened (inotify IN_OPEN,
  *   one-shot), the FETCH_DATA callback of its root's connection runs on that connection's own thread,
- *   as on Windows when an app opens a cloud-only file; CfExecute TRANSFER_DATA writes the data.
+ *   as on Windows when an app opens a cloud-only file; CfExecute TRANSFER_DATA writes the data, or,
+ *   given a failure status, writes nothing and leaves the file to be fetched at its next open.
  *   An O_PATH descriptor follows the file through renames and moves, as Windows does.
+ * - The volume that Windows names by its drive letter is the mount point of the file system holding
+ *   the file ("" for /): it is VolumeDosName, and NormalizedPath is the path from its root, given only
+ *   to a connection made with CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH.
  * - Roots are compared without a trailing separator, as Windows takes C:\x\ and C:\x as one folder. */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -27,7 +31,8 @@
 #define HRESULT_ALREADY_EXISTS ((int32_t)0x800700B7)
 #define HRESULT_NOT_FOUND ((int32_t)0x80070490)
 #define CF_CALLBACK_TYPE_FETCH_DATA 0
-#define CF_CALLBACK_TYPE_NONE 0x0FFFFFFF
+#define CF_CALLBACK_TYPE_NONE ((int32_t)0xFFFFFFFF)
+#define CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH 0x4
 #define CF_OPERATION_TYPE_TRANSFER_DATA 0
 #define MAX_CALLBACKS 16
 
@@ -53,11 +58,20 @@ typedef struct {
 typedef struct {
     uint32_t StructSize;
     CF_CONNECTION_KEY ConnectionKey;
-    void *CallbackContext, *ProcessInfo;
-    const char16_t *NormalizedPath;
-    int64_t TransferKey, FileId, VolumeId;
+    void *CallbackContext;
+    const char16_t *VolumeGuidName, *VolumeDosName;
+    uint32_t VolumeSerialNumber;
+    int64_t SyncRootFileId;
+    const void *SyncRootIdentity;
+    uint32_t SyncRootIdentityLength;
+    int64_t FileId, FileSize;
     const void *FileIdentity;
     uint32_t FileIdentityLength;
+    const char16_t *NormalizedPath;
+    int64_t TransferKey;
+    uint8_t PriorityHint;
+    void *CorrelationVector, *ProcessInfo;
+    int64_t RequestKey;
 } CF_CALLBACK_INFO;
 
 typedef struct {
@@ -91,6 +105,7 @@ typedef void (*CF_CALLBACK)(const CF_CALLBACK_INFO *, const CF_CALLBACK_PARAMETE
 typedef struct connection {
     char *root;
     void *context;
+    int32_t flags;
     CF_CALLBACK_REGISTRATION callbacks[MAX_CALLBACKS];
     int inotify_fd, stop[2];
     pthread_t thread;
@@ -153,19 +168,39 @@ int32_t CfUnregisterSyncRoot(const char16_t *path)
     return update_roots(path, 0) ? S_OK : HRESULT_NOT_FOUND;
 }
 
-/* The path of a placeholder's descriptor now, wherever the file has gone, in UTF-16, to be freed. */
-static char16_t *current_path(int fd)
+/* A UTF-16 copy of the first in_left bytes of the UTF-8 text in, to be freed. */
+static char16_t *to_utf16(char *in, size_t in_left)
 {
-    char link[64], path[4096], *in = path;
-    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
-    ssize_t length = readlink(link, path, sizeof path);
-    size_t in_left = length > 0 ? length : 0, out_left = in_left * sizeof(char16_t);
-    char16_t *full_path = calloc(in_left + 1, sizeof(char16_t));
-    char *out = (char *)full_path;
+    size_t out_left = in_left * sizeof(char16_t);
+    char16_t *copy = calloc(in_left + 1, sizeof(char16_t));
+    char *out = (char *)copy;
     iconv_t utf16 = iconv_open("UTF-16LE", "UTF-8");
     iconv(utf16, &in, &in_left, &out, &out_left);
     iconv_close(utf16);
-    return full_path;
+    return copy;
+}
+
+/* The path of a placeholder's descriptor now, wherever the file has gone, from the root of its volume;
+ * the volume, the mount point above it, goes to *volume. Both in UTF-16, to be freed. */
+static char16_t *current_path(int fd, char16_t **volume)
+{
+    char link[64], path[4096];
+    struct stat file, dir;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
+    ssize_t length = readlink(link, path, sizeof path - 1);
+    size_t split = length > 0 ? length : 0;
+    path[split] = 0;
+    if (fstat(fd, &file) != 0) split = 0;
+    for (size_t i = split; i-- > 0;) {
+        if (path[i] != '/') continue;
+        path[i] = 0;
+        int same_volume = stat(i ? path : "/", &dir) == 0 && dir.st_dev == file.st_dev;
+        path[i] = '/';
+        if (!same_volume) break;
+        split = i;
+    }
+    *volume = to_utf16(path, split);
+    return to_utf16(path + split, strlen(path + split));
 }
 
 /* Calls the connection's FETCH_DATA callback for the placeholder whose watch fired, for all of it. */
@@ -174,7 +209,7 @@ static void fetch_data(connection *c, int wd)
     CF_CALLBACK_INFO info = {0};
     CF_CALLBACK_PARAMETERS params = {0};
     CF_CALLBACK fetch = NULL;
-    char16_t *full_path = NULL;
+    char16_t *full_path = NULL, *volume = NULL;
     pthread_mutex_lock(&lock);
     placeholder *p = placeholders;
     while (p && !(p->conn == c && p->wd == wd)) p = p->next;
@@ -182,15 +217,18 @@ static void fetch_data(connection *c, int wd)
         if (c->callbacks[i].Type == CF_CALLBACK_TYPE_FETCH_DATA) fetch = (CF_CALLBACK)c->callbacks[i].Callback;
     if (p) {
         p->wd = -1;
-        full_path = current_path(p->fd);
-        info = (CF_CALLBACK_INFO){sizeof info, {c}, c->context, NULL, full_path, p->transfer_key, 0, 0,
-                                  p->identity, p->identity_length};
+        full_path = current_path(p->fd, &volume);
+        info = (CF_CALLBACK_INFO){.StructSize = sizeof info, .ConnectionKey = {c}, .CallbackContext = c->context,
+                                  .VolumeDosName = volume, .FileSize = p->size, .FileIdentity = p->identity,
+                                  .FileIdentityLength = p->identity_length, .TransferKey = p->transfer_key,
+                                  .NormalizedPath = c->flags & CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH ? full_path : NULL};
         params.ParamSize = sizeof params;
         params.FetchData.RequiredLength = p->size;
     }
     pthread_mutex_unlock(&lock);
     if (fetch) fetch(&info, &params);
     free(full_path);
+    free(volume);
 }
 
 static void *watch_opens(void *arg)
@@ -217,8 +255,8 @@ static void *watch_opens(void *arg)
 int32_t CfConnectSyncRoot(const char16_t *path, const CF_CALLBACK_REGISTRATION *table, void *context,
                           int32_t flags, CF_CONNECTION_KEY *key)
 {
-    (void)flags;
     connection *c = calloc(1, sizeof *c);
+    c->flags = flags;
     for (int i = 0; i < MAX_CALLBACKS - 1 && table[i].Type != CF_CALLBACK_TYPE_NONE; i++) c->callbacks[i] = table[i];
     c->context = context;
     c->inotify_fd = inotify_init1(IN_CLOEXEC);
@@ -320,9 +358,14 @@ int32_t CfExecute(const CF_OPERATION_INFO *info, CF_OPERATION_PARAMETERS *params
     char path[64] = "";
     pthread_mutex_lock(&lock);
     for (placeholder *p = placeholders; p && !*path; p = p->next)
-        if (p->transfer_key == info->TransferKey) snprintf(path, sizeof path, "/proc/self/fd/%d", p->fd);
+        if (p->transfer_key == info->TransferKey) {
+            snprintf(path, sizeof path, "/proc/self/fd/%d", p->fd);
+            if (params->TransferData.CompletionStatus != 0 && p->conn)
+                p->wd = inotify_add_watch(p->conn->inotify_fd, path, IN_OPEN | IN_ONESHOT);
+        }
     pthread_mutex_unlock(&lock);
     if (!*path) return HRESULT_NOT_FOUND;
+    if (params->TransferData.CompletionStatus != 0) return S_OK;
 
     int fd = open(path, O_WRONLY | O_CLOEXEC);
     const char *data = params->TransferData.Buffer;
