@@ -153,8 +153,8 @@ namespace SolviDor.Windows
                 public long RequiredLength;
                 public long OptionalFileOffset;
                 public long OptionalLength;
-                public long LastExecutedOffset;
-                public long LastExecutedLength;
+                public long LastDehydrationTime;
+                public long LastDehydrationReason;
             }
         }
 

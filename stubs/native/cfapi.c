@@ -78,7 +78,7 @@ typedef struct {
     uint32_t ParamSize;
     struct {
         uint32_t Flags;
-        int64_t RequiredFileOffset, RequiredLength, OptionalFileOffset, OptionalLength, LastExecutedOffset, LastExecutedLength;
+        int64_t RequiredFileOffset, RequiredLength, OptionalFileOffset, OptionalLength, LastDehydrationTime, LastDehydrationReason;
     } FetchData;
 } CF_CALLBACK_PARAMETERS;
 
