@@ -90,9 +90,9 @@ public class Program
                 }
                 // These flags are found anywhere in the argument list, including before this
                 // option.
-                bool shaFlip = Array.Exists(args, a => a == "--simulate-bad-sha");
-                bool sigFlip = Array.Exists(args, a => a == "--simulate-bad-sig");
-                return await WindowsAutoUpdater.DownloadAndApplyUpdateAsync(updateEndpoint, installDir, shaFlip, sigFlip);
+                bool simulateBadSha = Array.Exists(args, a => a == "--simulate-bad-sha");
+                bool simulateBadSig = Array.Exists(args, a => a == "--simulate-bad-sig");
+                return await WindowsAutoUpdater.DownloadAndApplyUpdateAsync(updateEndpoint, installDir, simulateBadSha, simulateBadSig);
             }
             else if (args[i] == "--unregister")
             {
