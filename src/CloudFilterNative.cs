@@ -96,10 +96,9 @@ namespace SolviDor.Windows
                 };
 
                 var infoArray = new[] { info };
-                uint entriesProcessed;
                 // The count must match the array length. The array is marshalled [In, Out], so the
                 // native call writes each entry's Result and CreateUsn back into infoArray.
-                return CfCreatePlaceholders(dirPath, infoArray, 1, 0, out entriesProcessed);
+                return CfCreatePlaceholders(dirPath, infoArray, 1, 0, out _);
             }
             finally
             {

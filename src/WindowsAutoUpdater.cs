@@ -388,7 +388,6 @@ public static class WindowsAutoUpdater
             var expectedSize = artifact.GetProperty("size").GetInt64();
             var expectedSha = simulateBadSha ? new string('0', 64) : artifact.GetProperty("sha256").GetString();
             var sigB64 = simulateBadSig ? Convert.ToBase64String(Encoding.UTF8.GetBytes("bad_signature")) : artifact.GetProperty("signature").GetString();
-            var pubKey = EmbeddedPublicKeyPem;
 
             // Collect missed releases info
             var missedList = new List<string>();
@@ -416,8 +415,8 @@ public static class WindowsAutoUpdater
                 await DownloadWithResumeAsync(http, dlUrl, partPath, expectedSize);
 
                 // Throws on any size, hash or signature mismatch, before anything is extracted.
-                VerifyArtifactSignature(partPath, latestVer, expectedSize, expectedSha, sigB64, pubKey);
-                Console.WriteLine($"[Updater] Cryptographic SHA-256 + ECDSA P-256 verification PASSED.");
+                VerifyArtifactSignature(partPath, latestVer, expectedSize, expectedSha, sigB64, EmbeddedPublicKeyPem);
+                Console.WriteLine("[Updater] Cryptographic SHA-256 + ECDSA P-256 verification PASSED.");
 
                 Directory.CreateDirectory(stageDir);
                 ZipFile.ExtractToDirectory(partPath, stageDir, overwriteFiles: true);
