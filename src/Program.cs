@@ -1,13 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
