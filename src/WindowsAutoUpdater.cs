@@ -84,7 +84,7 @@ public static class WindowsAutoUpdater
     }
 
     /// <summary>
-    /// Runs a background monitor thread that polls the release seam every 4 hours for new versions.
+    /// Runs a background monitor thread that polls the release server every 4 hours for new versions.
     /// </summary>
     public static async Task RunPeriodicUpdateMonitorAsync(string apiBase, CancellationToken ct)
     {
@@ -115,7 +115,7 @@ public static class WindowsAutoUpdater
     }
 
     /// <summary>
-    /// Performs a read-only check of the release seam.
+    /// Performs a read-only check of the release server.
     /// </summary>
     public static async Task<int> CheckOnlyAsync(string apiBase, string installDir, bool quietIfUpToDate = false)
     {
